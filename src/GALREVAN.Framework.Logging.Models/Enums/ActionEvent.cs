@@ -1,0 +1,9 @@
+namespace GALREVAN.Framework.Logging.Models.Enums;
+
+public enum ActionEvent
+{
+  Create,
+  Read,
+  Update,
+  Delete
+}
