@@ -58,6 +58,7 @@ public class SqlServerLogRepository : ISqlServerLogRepository
         {
           // The tracked entity found above is replaced by a mapped copy; entries whose id is not
           // found are skipped silently, not inserted.
+          _dbContext.Entry(insertOrUpdate).State = EntityState.Detached;
           insertOrUpdate = sqlServerLogging.AutoMap<LogDocument, LogDocument>();
           _dbContext.LogDocuments.Update(insertOrUpdate);
           update.Add(insertOrUpdate);
