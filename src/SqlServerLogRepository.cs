@@ -88,7 +88,7 @@ public class SqlServerLogRepository : ISqlServerLogRepository
 
     try
     {
-      deletes = await _dbContext.LogDocuments.Where(x => ids.Contains(x.Id)).ToListAsync();
+      deletes = await _dbContext.LogDocuments.Where(x => ids.Contains(x.Id) && x.Fields.Contains($"{{\"StringField\":\"applicationId\",\"ObjectField\":\"{applicationId}\"}}")).ToListAsync();
       _dbContext.LogDocuments.RemoveRange(deletes);
       await _dbContext.SaveChangesAsync();
     }

@@ -102,7 +102,7 @@ namespace GALREVAN.Framework.Logging.Providers.SqlServer
         {
             // Process.GetCurrentProcess returns a new Process object on each call, so memory usage
             // is the value at the time of this event.
-            var process = Process.GetCurrentProcess();
+            using var process = Process.GetCurrentProcess();
             var logEventDocument = new LogEventDocument
             {
                 Message = message,

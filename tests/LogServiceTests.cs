@@ -64,8 +64,8 @@ public class LogServiceTests : IDisposable
     return page.Content.Select(x => x.Message).ToArray();
   }
 
-  private static LogEventDocument Document(string message, string id = null) =>
-    new() { Id = id, Timestamp = Day, Message = message, MessageTemplate = message, Fields = new Dictionary<string, object> { ["module"] = "Orders" } };
+  private LogEventDocument Document(string message, string id = null) =>
+    new() { Id = id, Timestamp = Day, Message = message, MessageTemplate = message, Fields = new Dictionary<string, object> { ["module"] = "Orders", ["applicationId"] = _applicationId } };
 
   [Fact]
   public async Task TrackEventStoresTheEventWithTheGivenAndRequestFields()
@@ -174,6 +174,7 @@ public class LogServiceTests : IDisposable
       ids.Add((await Logs(x => x.SaveAsync(Document(message), _actor))).Id);
     }
 
+    Assert.Empty(await Logs(x => x.DeleteManyAsync(Guid.NewGuid(), ids, _actor)));
     var deleted = await Logs(x => x.DeleteManyAsync(_applicationId, ids.Take(2), _actor));
     Assert.Equal(new[] { "first", "second" }, deleted.Select(x => x.Message).Order());
     Assert.Equal(new[] { "third" }, await Messages(new LogQueryModel()));
