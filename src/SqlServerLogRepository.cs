@@ -71,7 +71,7 @@ public class SqlServerLogRepository : ISqlServerLogRepository
     // input was empty.
     if (effectedRows <= 0)
     {
-      throw (new Exception("SqlServerLogging updated failed."));
+      throw new Exception("SqlServerLogging updated failed.");
     }
 
     return update;

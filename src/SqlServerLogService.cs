@@ -189,9 +189,6 @@ namespace GALREVAN.Framework.Logging.Providers.SqlServer
             // Its result is ignored: a stored level that does not parse yields the enum's default
             // value.
             Enum.TryParse(sqlServerLogging.Level, out Serilog.Events.LogEventLevel logEventEnum);
-            // ToDictionary throws on a repeated field name; the stored field rows must have
-            // distinct names.
-            IDictionary<string, object> fields = (Dictionary<string, object>)sqlServerLogging.FieldObjs.ToDictionary(fieldObj => fieldObj.StringField, fieldObj => fieldObj.ObjectField);
             return new LogEventDocument
             {
                 Id = sqlServerLogging.Id,
@@ -199,7 +196,9 @@ namespace GALREVAN.Framework.Logging.Providers.SqlServer
                 Level = logEventEnum,
                 Message = sqlServerLogging.Message,
                 MessageTemplate = sqlServerLogging.MessageTemplate,
-                Fields = fields
+                // ToDictionary throws on a repeated field name; the stored field rows must have
+                // distinct names.
+                Fields = sqlServerLogging.FieldObjs.ToDictionary(fieldObj => fieldObj.StringField, fieldObj => fieldObj.ObjectField)
             };
         }
 
@@ -217,7 +216,6 @@ namespace GALREVAN.Framework.Logging.Providers.SqlServer
             foreach (var log in sqlServerLoggings)
             {
                 Enum.TryParse(log.Level, out Serilog.Events.LogEventLevel logEventEnum);
-                IDictionary<string, object> fields = (Dictionary<string, object>)log.FieldObjs.ToDictionary(fieldObj => fieldObj.StringField, fieldObj => fieldObj.ObjectField);
                 var loggingDocument = new LogEventDocument
                 {
                     Id = log.Id,
@@ -225,7 +223,7 @@ namespace GALREVAN.Framework.Logging.Providers.SqlServer
                     Level = logEventEnum,
                     Message = log.Message,
                     MessageTemplate = log.MessageTemplate,
-                    Fields = fields
+                    Fields = log.FieldObjs.ToDictionary(fieldObj => fieldObj.StringField, fieldObj => fieldObj.ObjectField)
                 };
 
                 logEventDocuments.Add(loggingDocument);
